@@ -314,9 +314,7 @@ namespace SqlServerStandIn
                     w.Write(kinds[i] switch
                     {
                         'i' => new byte[] { 0x26, 4 },
-                        'l' => new byte[] { 0x26, 8 },
                         'b' => new byte[] { 0x68, 1 },
-                        'f' => new byte[] { 0x6D, 8 },
                         'd' => new byte[] { 0x2B, 7 },
                         _ => new byte[] { 0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34 }
                     });
@@ -335,9 +333,8 @@ namespace SqlServerStandIn
 
             private static char Kind(string declared, object sample)
             {
-                return declared.StartsWith("int") ? 'i' : declared == "bigint" ? 'l' : declared == "bit" ? 'b' : declared == "datetimeoffset" ? 'd'
-                    : declared is "float" or "real" ? 'f' : declared.Contains("char") || declared.Contains("text") ? 's'
-                    : sample is long ? 'i' : sample is double ? 'f' : 's';
+                return declared.StartsWith("int") ? 'i' : declared == "bit" ? 'b' : declared == "datetimeoffset" ? 'd'
+                    : !declared.Contains("char") && !declared.Contains("text") && sample is long ? 'i' : 's';
             }
 
             private static object Typed(object value, char kind)
@@ -345,9 +342,7 @@ namespace SqlServerStandIn
                 return value is DBNull ? null : kind switch
                 {
                     'i' => Convert.ToInt32(value),
-                    'l' => Convert.ToInt64(value),
                     'b' => Convert.ToInt64(value) != 0,
-                    'f' => Convert.ToDouble(value),
                     'd' => DateTimeOffset.Parse((string)value, CultureInfo.InvariantCulture),
                     _ => (object)Convert.ToString(value, CultureInfo.InvariantCulture)
                 };
@@ -380,17 +375,9 @@ namespace SqlServerStandIn
                         w.Write((byte)4);
                         w.Write(i);
                         break;
-                    case long l:
-                        w.Write((byte)8);
-                        w.Write(l);
-                        break;
                     case bool b:
                         w.Write((byte)1);
                         w.Write(b);
-                        break;
-                    case double d:
-                        w.Write((byte)8);
-                        w.Write(d);
                         break;
                 }
             }
@@ -422,7 +409,6 @@ namespace SqlServerStandIn
                 {
                     case 0x26:
                     case 0x68:
-                    case 0x6D:
                     case 0x2B:
                         return (type, r.ReadByte());
                     case 0xE7:
@@ -438,14 +424,6 @@ namespace SqlServerStandIn
             {
                 switch (type)
                 {
-                    case 0x38:
-                        return (long)r.ReadInt32();
-                    case 0x32:
-                        return (long)r.ReadByte();
-                    case 0x7F:
-                        return r.ReadInt64();
-                    case 0x3E:
-                        return r.ReadDouble();
                     case 0xE7:
                         if (size < 0xFFFF)
                         {
@@ -473,10 +451,6 @@ namespace SqlServerStandIn
                     var offset = TimeSpan.FromMinutes(BitConverter.ToInt16(b, 8));
                     var utc = (BitConverter.ToInt64(b) & 0xFFFFFFFFFF) + (BitConverter.ToUInt32(b, 4) >> 8) * TimeSpan.TicksPerDay;
                     return new DateTimeOffset(utc + offset.Ticks, offset).ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture);
-                }
-                if (type == 0x6D)
-                {
-                    return b.Length == 8 ? BitConverter.ToDouble(b) : BitConverter.ToSingle(b);
                 }
                 return b.Length switch { 1 => b[0], 2 => BitConverter.ToInt16(b), 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) };
             }

@@ -33,7 +33,7 @@ namespace RalbeTor.Example
         {
             string connectionString = args[0];
             using var db = Start(connectionString);
-            Console.WriteLine($"Connection string: {db.GetConnectionString()}; command timeout: {db.GetCommandTimeout()}");
+            Console.WriteLine($"Connection string: {db.GetConnectionString()}; command timeout: {db.GetCommandTimeout()?.ToString() ?? "provider default"}");
 
             var hammer = NewItem("Hammer", 5, 1);
             db.Insert(hammer);
