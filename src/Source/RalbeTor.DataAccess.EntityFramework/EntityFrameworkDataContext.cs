@@ -809,6 +809,11 @@ namespace RalbeTor.DataAccess.EntityFramework
                 if (parameterNames.Contains(name))
 
                 {
+                    if (obj is SelectQueryParameter || obj is DbParameter)
+                    {
+                        throw new ArgumentException("Parameter name " + name + " is given more than once.");
+                    }
+
                     i -= 1;
                     continue;
                 }

@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RalbeTor.Tests
@@ -175,7 +176,7 @@ namespace RalbeTor.Tests
         }
 
         [Fact]
-        public void SelectQueryFillsDataTable()
+        public async Task SelectQueryFillsDataTable()
         {
             int categoryId = NewCategory("Rake", "Hose");
             string Names(DataTable table) => string.Join(",", table.Rows.Cast<DataRow>().Select(r => r[0]));
@@ -184,6 +185,8 @@ namespace RalbeTor.Tests
                 new SelectQueryParameter { Name = "@c", Value = categoryId }, new SqlParameter("@name", "Hose"))));
             Assert.Equal("Rake", Names(db.SelectQuery("SELECT Name FROM Items WHERE CategoryId = @p1 AND Quantity = @p2", new SqlParameter("p1", categoryId), 1)));
             Assert.Equal("2", Names(db.SelectQuery(fixture.ConnectionString + ";Application Name=Other", "SELECT COUNT(1) FROM Items WHERE CategoryId = " + categoryId)));
+            await Assert.ThrowsAsync<ArgumentException>(() => Task.Run(() => db.SelectQuery("SELECT @c",
+                new SelectQueryParameter { Name = "c", Value = 1 }, new SqlParameter("@c", 2))).WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
