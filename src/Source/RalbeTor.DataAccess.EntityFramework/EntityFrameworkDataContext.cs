@@ -374,15 +374,15 @@ namespace RalbeTor.DataAccess.EntityFramework
 
             var sessionIdTrail = context.ChangeTracker.Entries<IEntityWithSessionId>().Where(i => i.State == EntityState.Added || i.State == EntityState.Modified);
 
-            foreach (DbEntityEntry<IEntityWithSessionId> dateTrailItem in sessionIdTrail)
+            foreach (DbEntityEntry<IEntityWithSessionId> sessionIdItem in sessionIdTrail)
             {
-                var R = dateTrailItem.Entity;
+                var entity = sessionIdItem.Entity;
 
-                if (currentSession != null && R.SessionId == 0)
+                if (currentSession != null && entity.SessionId == 0)
                 {
-                    if (dateTrailItem.State == EntityState.Modified || dateTrailItem.State == EntityState.Added)
+                    if (sessionIdItem.State == EntityState.Modified || sessionIdItem.State == EntityState.Added)
                     {
-                        R.SessionId = currentSession.SessionId;
+                        entity.SessionId = currentSession.SessionId;
                     }
                 }
             }
@@ -683,10 +683,10 @@ namespace RalbeTor.DataAccess.EntityFramework
             }
             else
             {
-                var type = context.ObjectContext.ObjectStateManager.GetObjectStateEntry(item.Entity).EntitySet;
+                var entitySet = context.ObjectContext.ObjectStateManager.GetObjectStateEntry(item.Entity).EntitySet;
                 EntityKeyMember result = null;
 
-                var info = type.ElementType.KeyMembers.Select(k => k.Name).ToArray();
+                var info = entitySet.ElementType.KeyMembers.Select(k => k.Name).ToArray();
 
                 if (info != null)
                 {
