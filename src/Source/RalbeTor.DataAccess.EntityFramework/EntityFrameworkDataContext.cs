@@ -85,8 +85,6 @@ namespace RalbeTor.DataAccess.EntityFramework
             List<EntityRelation> list = new List<EntityRelation>();
             var metadata = context.ObjectContext.MetadataWorkspace;
 
-            // Get the Container Mappings
-            var itemCollection = ((ObjectItemCollection)(metadata.GetItemCollection(DataSpace.OSpace)));
             var associations = metadata.GetItems<AssociationType>(DataSpace.CSpace).Where(a => a.IsForeignKey);
 
             foreach (var item in associations)
@@ -1018,9 +1016,8 @@ namespace RalbeTor.DataAccess.EntityFramework
             bulkCopy.DestinationTableName = tableName;
             bulkCopy.BulkCopyTimeout = 360;
 
-            foreach (var column in table.Columns)
-                bulkCopy.ColumnMappings.Add(((System.Data.DataColumn)column).ColumnName,
-                ((System.Data.DataColumn)column).ColumnName);
+            foreach (DataColumn column in table.Columns)
+                bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName);
 
             bulkCopy.WriteToServer(table);
         }
@@ -1033,7 +1030,7 @@ namespace RalbeTor.DataAccess.EntityFramework
         public override JArray SelectQueryAsJson(string query, params object[] parameters)
         {
             string result = SelectQueryAsJsonString(query, parameters);
-            return JArray.Parse(result.ToString());
+            return JArray.Parse(result);
         }
 
         public override IEnumerable<T> SelectQueryAsJson<T>(string query, params object[] parameters)
