@@ -396,7 +396,7 @@ namespace RalbeTor.DataAccess.EntityFramework
             bool hasAuditLogEntries = false;
 
             DateTimeOffset now = DateTimeOffset.Now;
-            List<AuditLogPair> auditLogDictionary = new List<AuditLogPair>();
+            List<AuditLogPair> auditLogPairs = new List<AuditLogPair>();
 
             foreach (var p in addedAuditedEntities)
             {
@@ -404,7 +404,7 @@ namespace RalbeTor.DataAccess.EntityFramework
 
                 if (res != null)
                 {
-                    auditLogDictionary.Add(res);
+                    auditLogPairs.Add(res);
                     hasAuditLogEntries = true;
                 }
             }
@@ -415,7 +415,7 @@ namespace RalbeTor.DataAccess.EntityFramework
 
                 if (res != null)
                 {
-                    auditLogDictionary.Add(res);
+                    auditLogPairs.Add(res);
                     hasAuditLogEntries = true;
                 }
             }
@@ -426,7 +426,7 @@ namespace RalbeTor.DataAccess.EntityFramework
 
                 if (res != null)
                 {
-                    auditLogDictionary.Add(res);
+                    auditLogPairs.Add(res);
                     hasAuditLogEntries = true;
                 }
             }
@@ -450,7 +450,7 @@ namespace RalbeTor.DataAccess.EntityFramework
 
             if (hasAuditLogEntries)
             {
-                foreach (var item in auditLogDictionary)
+                foreach (var item in auditLogPairs)
                 {
                     if (item.EventType == AuditEventTypes.Insert)
                     {
@@ -471,7 +471,7 @@ namespace RalbeTor.DataAccess.EntityFramework
 
                 List<IRalbeTorAuditTrailLogDetail> ralbeTorAuditTrailLogDetailList = new List<IRalbeTorAuditTrailLogDetail>();
 
-                foreach (var item in auditLogDictionary)
+                foreach (var item in auditLogPairs)
                 {
                     item.Item.Entity.RalbeTorAuditTrailLogId = item.Log.RalbeTorAuditTrailLogId;
 
@@ -485,22 +485,22 @@ namespace RalbeTor.DataAccess.EntityFramework
                 base.ResolveInsertAll(ralbeTorAuditTrailLogDetailList);
                 context.SaveChanges();
 
-                NotifyAuditTrail(auditLogDictionary);
+                NotifyAuditTrail(auditLogPairs);
             }
         }
 
 
-        private void NotifyAuditTrail(List<AuditLogPair> auditLogDictionary)
+        private void NotifyAuditTrail(List<AuditLogPair> auditLogPairs)
         {
             Dictionary<Type, List<AuditTrailObject>> typedList = new Dictionary<Type, List<AuditTrailObject>>();
             Type baseAuditTrailType = typeof(AuditTrailObject<>);
 
-            foreach (var item in auditLogDictionary)
+            foreach (var item in auditLogPairs)
             {
                 Type entityType = item.Item.Entity.GetType();
-                Type concrentType = baseAuditTrailType.MakeGenericType(entityType);
+                Type concreteType = baseAuditTrailType.MakeGenericType(entityType);
 
-                AuditTrailObject res = (AuditTrailObject)Activator.CreateInstance(concrentType);
+                AuditTrailObject res = (AuditTrailObject)Activator.CreateInstance(concreteType);
 
                 res.SetEntity(item.Item.Entity);
                 res.AuditTrailLog = item.Log;
@@ -756,25 +756,25 @@ namespace RalbeTor.DataAccess.EntityFramework
 
                 if (obj is SelectQueryParameter)
                 {
-                    var sqlParameter = (SelectQueryParameter)obj;
+                    var selectQueryParameter = (SelectQueryParameter)obj;
 
-                    string paramName = sqlParameter.Name.Replace("@", String.Empty);
+                    string paramName = selectQueryParameter.Name.Replace("@", String.Empty);
 
-                    if (sqlParameter.Value == null)
+                    if (selectQueryParameter.Value == null)
                     {
-                        sqlParameter.Value = DBNull.Value;
+                        selectQueryParameter.Value = DBNull.Value;
 
                     }
 
-                    if (!String.IsNullOrEmpty(sqlParameter.TypeName))
+                    if (!String.IsNullOrEmpty(selectQueryParameter.TypeName))
                     {
                         dbParameter = new SqlParameter(paramName, SqlDbType.Structured);
-                        ((SqlParameter)dbParameter).TypeName = sqlParameter.TypeName;
-                        dbParameter.Value = sqlParameter.Value;
+                        ((SqlParameter)dbParameter).TypeName = selectQueryParameter.TypeName;
+                        dbParameter.Value = selectQueryParameter.Value;
                     }
                     else
                     {
-                        dbParameter = new SqlParameter(paramName, sqlParameter.Value);
+                        dbParameter = new SqlParameter(paramName, selectQueryParameter.Value);
                     }
 
                     name = "@" + paramName;
